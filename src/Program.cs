@@ -167,7 +167,7 @@ internal class Program
             float? avail = FirstValue(m, SensorType.Data, "Memory Available");
             // Total is reported only when both parts are present. A single missing part gives null
             // instead of a partial sum.
-            float? total = used.HasValue && avail.HasValue ? used + avail : (float?)null;
+            float? total = used.HasValue && avail.HasValue ? Round(used.Value + avail.Value) : (float?)null;
             sb.Append("{");
             sb.Append("\"percent\":" + Num(pct) + ",");
             sb.Append("\"used\":" + Num(used) + ",");
