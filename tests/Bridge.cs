@@ -10,6 +10,7 @@ internal sealed class Bridge : IDisposable
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly string _dir = Directory.CreateTempSubdirectory("bridge").FullName;
+    private readonly string _file;
     private readonly BlockingCollection<string> _out = new BlockingCollection<string>();
     private readonly BlockingCollection<string> _err = new BlockingCollection<string>();
     private readonly Process _process = new Process();
@@ -19,10 +20,11 @@ internal sealed class Bridge : IDisposable
     // zones, THERMAL_ZONES points at a missing folder, so the machine's own zones stay out.
     public Bridge(string sensors, string zones = null)
     {
+        _file = Path.Combine(_dir, "sensors.txt");
         if (sensors != null) Write(sensors);
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SensorBridge.dll"));
-        info.Environment["SENSORS_FILE"] = Path.Combine(_dir, "sensors.txt");
+        info.Environment["SENSORS_FILE"] = _file;
         info.Environment["THERMAL_ZONES"] = zones ?? Path.Combine(_dir, "zones");
         _process.StartInfo = info;
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) _out.Add(e.Data); };
@@ -43,9 +45,8 @@ internal sealed class Bridge : IDisposable
     // Replaces the file in one step, so the program never reads it half written.
     public void Write(string sensors)
     {
-        string file = Path.Combine(_dir, "sensors.txt");
-        File.WriteAllText(file + ".tmp", sensors);
-        File.Move(file + ".tmp", file, true);
+        File.WriteAllText(_file + ".tmp", sensors);
+        File.Move(_file + ".tmp", _file, true);
     }
 
     public string Line()
