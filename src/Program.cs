@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Management;
 using LibreHardwareMonitor.Hardware;
@@ -92,13 +93,15 @@ internal class Program
             float? power = FirstValue(s, SensorType.Power, "Package") ?? FirstValue(s, SensorType.Power, "CPU");
             float? coresPower = FirstValue(s, SensorType.Power, "CPU Cores");
             float? vcore = FirstValue(s, SensorType.Voltage, "Core") ?? FirstValue(s, SensorType.Voltage, "Vcore");
-            // 每核心占用率与频率（传感器名以 "CPU Core" 开头），按传感器名称排序
+            // 每核心占用率与频率（传感器名以 "CPU Core" 开头），按名称排序；数字按数值比较，#10 排在 #2 之后
             float[] perCore = s.Where(x => x.SensorType == SensorType.Load && x.Name.StartsWith("CPU Core")
                     && x.Value.HasValue)
-                .OrderBy(x => x.Name).Select(x => Round(x.Value.Value)).ToArray();
+                .OrderBy(x => Regex.Replace(x.Name, @"\d+", m => m.Value.PadLeft(10, '0')))
+                .Select(x => Round(x.Value.Value)).ToArray();
             float[] perCoreClock = s.Where(x => x.SensorType == SensorType.Clock && x.Name.StartsWith("CPU Core")
                     && x.Value.HasValue)
-                .OrderBy(x => x.Name).Select(x => Round(x.Value.Value)).ToArray();
+                .OrderBy(x => Regex.Replace(x.Name, @"\d+", m => m.Value.PadLeft(10, '0')))
+                .Select(x => Round(x.Value.Value)).ToArray();
             sb.Append("{");
             sb.Append("\"load\":" + Num(load) + ",");
             sb.Append("\"temp\":" + Num(temp) + ",");

@@ -50,14 +50,16 @@ public class StreamTests
 public class CpuTests
 {
     [Fact]
-    public void CpuBlockRoundsSortsByNameAndEscapesTheName()
+    public void CpuBlockRoundsSortsByCoreNumberAndEscapesTheName()
     {
         Assert.Equal("""
-            {"load":12.3,"temp":61.3,"clock":4200,"power":65.4,"coresPower":40,"vcore":1.2,"name":"R \"X\"","perCore":[10,20.1],"perCoreClock":[4200,3000]}
+            {"load":12.3,"temp":61.3,"clock":4200,"power":65.4,"coresPower":40,"vcore":1.2,"name":"R \"X\"","perCore":[10,20.1,30],"perCoreClock":[4200,3000,2000]}
             """, Bridge.Block("""
             Cpu | R "X" | Load | CPU Total | 12.34
+            Cpu | R "X" | Load | CPU Core #10 | 30
             Cpu | R "X" | Load | CPU Core #2 | 20.06
             Cpu | R "X" | Load | CPU Core #1 | 10
+            Cpu | R "X" | Clock | CPU Core #10 | 2000
             Cpu | R "X" | Clock | CPU Core #2 | 3000
             Cpu | R "X" | Clock | CPU Core #1 | 4200.04
             Cpu | R "X" | Temperature | CPU Package | 61.27
