@@ -274,9 +274,11 @@ internal class Program
                 _acpiSearcher = new ManagementObjectSearcher("root\\WMI",
                     "SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature");
             float best = -1;
-            foreach (ManagementObject mo in _acpiSearcher.Get())
+            using var results = _acpiSearcher.Get();
+            foreach (ManagementObject mo in results)
             {
                 var raw = mo["CurrentTemperature"];
+                mo.Dispose();
                 if (raw == null) continue;
                 // CurrentTemperature is in tenths of a kelvin. For example, 3132 gives 313.2 -
                 // 273.15 = 40.05 °C.

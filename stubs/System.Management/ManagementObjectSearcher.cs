@@ -16,26 +16,35 @@ namespace System.Management
 
         public ManagementObjectSearcher(string scope, string query) { _query = query; }
 
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             string cls = Regex.Match(_query, @"\bFROM\s+(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
             if (!cls.Equals("MSAcpi_ThermalZoneTemperature", StringComparison.OrdinalIgnoreCase))
                 throw new NotSupportedException("invalid class: " + cls);
             string root = Environment.GetEnvironmentVariable("THERMAL_ZONES") ?? "/sys/class/thermal";
-            return Directory.GetDirectories(root, "thermal_zone*").OrderBy(d => d, StringComparer.Ordinal)
+            return new ManagementObjectCollection(Directory.GetDirectories(root, "thermal_zone*").OrderBy(d => d, StringComparer.Ordinal)
                 .Where(d => File.ReadAllText(Path.Combine(d, "type")).Trim() == "acpitz")
                 .Select(d => new ManagementObject("CurrentTemperature", (uint)Math.Round(
-                    (long.Parse(File.ReadAllText(Path.Combine(d, "temp")).Trim(), CultureInfo.InvariantCulture) / 1000.0 + 273.15) * 10)))
-                .ToList();
+                    (long.Parse(File.ReadAllText(Path.Combine(d, "temp")).Trim(), CultureInfo.InvariantCulture) / 1000.0 + 273.15) * 10))));
         }
     }
 
-    public class ManagementObject
+    // The stand-in holds no COM objects, so disposing only drops what it read.
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        internal ManagementObjectCollection(IEnumerable<ManagementObject> objects) : base(objects) { }
+
+        public void Dispose() { Clear(); }
+    }
+
+    public class ManagementObject : IDisposable
     {
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
 
         internal ManagementObject(string name, object value) { _properties[name] = value; }
 
         public object this[string propertyName] => _properties[propertyName];
+
+        public void Dispose() { _properties.Clear(); }
     }
 }
