@@ -124,10 +124,9 @@ internal class Program
         if (gpuH == null) gpuH = computer.Hardware.FirstOrDefault(h => h.HardwareType == HardwareType.GpuIntel);
         sb.Append("\"gpu\":");
         {
-            var gpuH2 = gpuH;
-            if (gpuH2 != null)
+            if (gpuH != null)
             {
-                var g = gpuH2.Sensors;
+                var g = gpuH.Sensors;
                 float? load = FirstValue(g, SensorType.Load, "GPU Core") ?? FirstValue(g, SensorType.Load, "D3D 3D");
                 float? temp = FirstValue(g, SensorType.Temperature, "GPU Core") ?? FirstValue(g, SensorType.Temperature, "GPU");
                 float? hotspot = FirstValue(g, SensorType.Temperature, "Hot Spot") ?? FirstValue(g, SensorType.Temperature, "Hotspot");
@@ -141,7 +140,7 @@ internal class Program
                 float? memTotal = FirstValue(g, SensorType.SmallData, "GPU Memory Total") ?? FirstValue(g, SensorType.Data, "GPU Memory Total");
                 float? fan = FirstValue(g, SensorType.Fan, "GPU") ?? FirstValue(g, SensorType.Control, "GPU Fan");
                 sb.Append("{");
-                sb.Append("\"name\":" + Str(gpuH2.Name) + ",");
+                sb.Append("\"name\":" + Str(gpuH.Name) + ",");
                 sb.Append("\"load\":" + Num(load) + ",");
                 sb.Append("\"temp\":" + Num(temp) + ",");
                 sb.Append("\"hotspot\":" + Num(hotspot) + ",");
