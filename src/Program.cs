@@ -169,7 +169,7 @@ internal class Program
             float? avail = FirstValue(m, SensorType.Data, "Memory Available");
             // Total is reported only when both parts are present. A single missing part gives null
             // instead of a partial sum.
-            float? total = used.HasValue && avail.HasValue ? Round(used.Value + avail.Value) : (float?)null;
+            float? total = used.HasValue && avail.HasValue ? Round(used.Value + avail.Value) : null;
             sb.Append("{");
             sb.Append("\"percent\":" + Num(pct) + ",");
             sb.Append("\"used\":" + Num(used) + ",");
@@ -231,7 +231,7 @@ internal class Program
             x.SensorType == type && x.Value.HasValue &&
             x.Name.IndexOf(nameContains, StringComparison.OrdinalIgnoreCase) >= 0);
         // The returned value is rounded to one decimal, as are all numbers this class emits.
-        return s == null ? (float?)null : Round(s.Value.Value);
+        return s == null ? null : Round(s.Value.Value);
     }
 
     // 取匹配类型且名称含关键字里的最大值（用于多核取最高）
@@ -287,7 +287,7 @@ internal class Program
                 // a negative value.
                 if (c > 0 && c < 130 && c > best) best = c;
             }
-            _acpiTemp = best > 0 ? Round(best) : (float?)null;
+            _acpiTemp = best > 0 ? Round(best) : null;
         }
         catch { /* 没权限/没区：忽略，沿用上次的值 */ }
         _acpiSw.Restart();

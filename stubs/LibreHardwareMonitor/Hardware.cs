@@ -136,7 +136,7 @@ namespace LibreHardwareMonitor.Hardware
                 if (hw == null) list.Add(hw = new Hardware(path, type, c[1]));
                 if (type == HardwareType.Motherboard) board = hw;
                 if (c.Length == 5)
-                    hw.SensorList.Add(new Sensor { SensorType = st, Name = c[3], Value = c[4].Length == 0 ? (float?)null : v });
+                    hw.SensorList.Add(new Sensor { SensorType = st, Name = c[3], Value = c[4].Length == 0 ? null : v });
             }
             return top;
         }
